@@ -69,9 +69,7 @@ public static class CertificateHelper
             var found = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, subject, false);
             foreach (var c in found)
             {
-                // NotAfter is local time and is compared here with UtcNow, so expiry can be off by
-                // the UTC offset.
-                if (c.HasPrivateKey && c.NotAfter > DateTime.UtcNow)
+                if (c.HasPrivateKey && c.NotAfter > DateTime.Now)
                     return c;
             }
         }

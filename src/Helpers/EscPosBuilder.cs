@@ -79,11 +79,11 @@ public class EscPosBuilder
     /// </summary>
     public EscPosBuilder SetDoubleWidthHeight(bool width, bool height)
     {
-        // GS ! n (Bit 4: double height, Bit 5: double width)
+        // GS ! n (Bits 0-3: height magnification, Bits 4-7: width magnification)
         byte modeByte = 0x00;
-        // Width and height bits are independent; both set gives 0x30.
-        if (width)  modeByte |= 0x20; // Width double scale bit (Bit 5)
-        if (height) modeByte |= 0x10; // Height double scale bit (Bit 4)
+        // Width and height bits are independent; both set gives 0x11.
+        if (width)  modeByte |= 0x10; // Width double scale (Bit 4)
+        if (height) modeByte |= 0x01; // Height double scale (Bit 0)
 
         _stream.Write(new byte[] { 0x1D, 0x21, modeByte }, 0, 3);
         return this;
