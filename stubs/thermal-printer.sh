@@ -19,16 +19,15 @@ for _ in $(seq 60); do
 done
 lpstat -r | grep -q "scheduler is running"
 
-# queue port: where nothing listens on the port yet, start a listener that appends to queue.bin.
-listen() {
+# add_queue NAME PORT: where nothing listens on the port yet, start a listener that appends to
+# NAME.bin; then add the raw queue, enabled and accepting jobs (-E after -p).
+add_queue() {
     if ! (exec 3<>"/dev/tcp/127.0.0.1/$2") 2>/dev/null; then
         setsid socat -u "TCP-LISTEN:$2,bind=127.0.0.1,reuseaddr,fork" "OPEN:$out/$1.bin,creat,append" \
             </dev/null >/dev/null 2>&1 &
     fi
     lpadmin -p "$1" -E -v "socket://localhost:$2"
-    cupsenable "$1"
-    cupsaccept "$1"
 }
-listen Thermal80 9100
-listen Thermal58 9101
+add_queue Thermal80 9100
+add_queue Thermal58 9101
 lpadmin -d Thermal80

@@ -33,10 +33,11 @@ public class ServiceTests : IClassFixture<WebApplicationFactory<Program>>
     private async Task<byte[]> PrintAndRead(string url, object? body, string printer, int length)
     {
         string path = Path.Combine(Path.GetTempPath(), printer + ".bin");
-        long before = File.Exists(path) ? new FileInfo(path).Length : 0;
+        long Length() => File.Exists(path) ? new FileInfo(path).Length : 0;
+        long before = Length();
         PrintResultModel result = await Post(url, body);
         Assert.True(result.Success, result.Message);
-        for (int i = 0; i < 200 && (File.Exists(path) ? new FileInfo(path).Length : 0) < before + length; i++)
+        for (int i = 0; i < 200 && Length() < before + length; i++)
             await Task.Delay(100);
         return File.ReadAllBytes(path)[(int)before..];
     }
