@@ -129,7 +129,7 @@ public class ThermalRasterizer : IThermalRasterizer
         string plainText = htmlContent;
 
         // Replace common block-breaking tags with newlines
-        plainText = System.Text.RegularExpressions.Regex.Replace(plainText, @"<(br|p|div|tr|h[1-6])\s*/?>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        plainText = System.Text.RegularExpressions.Regex.Replace(plainText, @"<(br|p|div|tr|h[1-6])(\s[^>]*)?/?>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         // Opening and closing block tags both give newlines, so "<p>a</p>" yields a blank line
         // around "a"; <br> has only the first form.
         plainText = System.Text.RegularExpressions.Regex.Replace(plainText, @"</(p|div|tr|h[1-6])>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
