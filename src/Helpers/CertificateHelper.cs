@@ -43,7 +43,7 @@ public static class CertificateHelper
         byte[] pfxBytes = created.Export(X509ContentType.Pfx, "PFX_PASSWORD_PLACEHOLDER");
         // Reloading with PersistKeySet keeps the key after the process ends, so a stored copy
         // still has its private key when FindCertificate looks for it on a later start.
-        var cert2 = X509CertificateLoader.LoadPkcs12(
+        var persisted = X509CertificateLoader.LoadPkcs12(
             pfxBytes,
             "PFX_PASSWORD_PLACEHOLDER",
             X509KeyStorageFlags.MachineKeySet |
@@ -51,9 +51,9 @@ public static class CertificateHelper
             X509KeyStorageFlags.PersistKeySet);
 
         // Best-effort trust-store installation (works when running with sufficient privileges)
-        TryInstallCertificate(cert2);
+        TryInstallCertificate(persisted);
 
-        return cert2;
+        return persisted;
     }
 
     /// <summary>
