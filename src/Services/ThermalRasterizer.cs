@@ -67,10 +67,10 @@ public class ThermalRasterizer : IThermalRasterizer
             if (trimmedRow.StartsWith("[LOGO:", System.StringComparison.OrdinalIgnoreCase) && trimmedRow.EndsWith("]"))
             {
                 // "[LOGO:" is 6 chars; the rest up to "]" is taken as base64.
-                string safeBase64 = trimmedRow.Substring(6, trimmedRow.Length - 7);
+                string logoBase64 = trimmedRow.Substring(6, trimmedRow.Length - 7);
                 try
                 {
-                    byte[] bmpBuffer = System.Convert.FromBase64String(safeBase64);
+                    byte[] bmpBuffer = System.Convert.FromBase64String(logoBase64);
                     // Logo width 256 pixels (32 bytes per row) monochrome
                     int w = 256;
                     // Height is one row per 32 bytes, rounded down: 1024 bytes give 32 rows.
